@@ -70,14 +70,14 @@ namespace ValheimanRaftBridge
             return true;
         }
 
-        public float SailSpeed { get { return Main(_sailSpeed); } }
-        public float SailControl { get { return Main(_sailControl); } }
-        public float TailwindChance { get { return Main(_tailwindChance); } }
+        public float SailSpeed { get { return ProgressStat(_sailSpeed); } }
+        public float SailControl { get { return ProgressStat(_sailControl); } }
+        public float TailwindChance { get { return ProgressStat(_tailwindChance); } }
 
         // Read from TradeMechanics.S. -0.5 = 50% less damage taken.
         public float ShipDamageTaken { get { return Read(_tradeStats?.Invoke(null), _shipDamageTaken); } }
 
-        private float Main(object statId)
+        private float ProgressStat(object statId)
         {
             if (Ready == false || statId == null)
             {
