@@ -166,10 +166,10 @@ namespace ValheimanRaftBridge
             // The walk stops after 32 ancestors, so a deep or unusual hierarchy returns null.
             for (Transform t = piece; t != null && n < 32; t = t.parent, n++)
             {
-                Component pi = t.GetComponent(PiecesType);
-                if (pi != null)
+                Component pieces = t.GetComponent(PiecesType);
+                if (pieces != null)
                 {
-                    return _piecesToMovement(pi);
+                    return _piecesToMovement(pieces);
                 }
             }
             return null;
