@@ -504,7 +504,7 @@ namespace ValheimanRaftBridge
                 {
                     return;
                 }
-                // The local helmsman uses the own number; anyone else's comes off the ZDO.
+                // The local helmsman uses our own scale; anyone else's comes off the ZDO.
                 float mult = helmsman == plugin.LocalPlayerId
                     ? plugin.DamageMultiplier
                     : raft.PublishedDamage(movement, helmsman);
