@@ -65,7 +65,7 @@ namespace ValheimanRaftBridge.Tests
                 Time.Step(0.1f);
                 if (steer)
                 {
-                    Movement.GetSailForce(10f, 1f);
+                    Sail();
                 }
             }
         }
